@@ -245,7 +245,7 @@ namespace LabelOMatic {
             loading = wasLoading;
         }
         private void LoadTemplate() {
-            Template t = settings.templates.FirstOrDefault(x => string.Equals(x.name, templates.Text, StringComparison.OrdinalIgnoreCase));
+            Template t = settings.templates.FirstOrDefault(x => string.Equals(x.name, templates.SelectedItem as string, StringComparison.OrdinalIgnoreCase));
             if (t == null) return;
             loading = true;
             heading.Text = t.heading ?? ""; contents.Text = t.contents ?? ""; copies.Value = Settings.ValidCopies(t.copies);
