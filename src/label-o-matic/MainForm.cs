@@ -56,11 +56,11 @@ namespace LabelOMatic {
             templates.DropDownStyle = ComboBoxStyle.DropDown;
             templates.TabStop = false;
             c.Controls.Add(Omatic.Field(templates), 0, 1);
-            FlowLayoutPanel vorlagenactions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty, BackColor = Color.Transparent };
+            FlowLayoutPanel templateActions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty, BackColor = Color.Transparent };
             Button save = MakeButton("&Speichern", 104), erase = MakeButton("&Löschen", 90), printer = MakeButton("&Drucker …", 108);
             foreach (Button b in new[]{save, erase, printer}) b.Margin = new Padding(0, 4, 10, 6);
             save.TabStop = false; erase.TabStop = false; printer.TabStop = false;
-            vorlagenactions.Controls.Add(save); vorlagenactions.Controls.Add(erase); vorlagenactions.Controls.Add(printer); c.Controls.Add(vorlagenactions, 0, 2);
+            templateActions.Controls.Add(save); templateActions.Controls.Add(erase); templateActions.Controls.Add(printer); c.Controls.Add(templateActions, 0, 2);
             c.Controls.Add(Caption("Überschrift / Gruppe"), 0, 3);
             heading.Multiline = false; heading.Dock = DockStyle.Fill; heading.TabIndex = 0;
             c.Controls.Add(Omatic.Field(heading), 0, 4);
