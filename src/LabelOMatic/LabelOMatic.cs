@@ -127,8 +127,7 @@ namespace LabelOMatic
                     using (var titleFont = new Font("Arial", Math.Max(48, size * 1.7f), FontStyle.Bold, GraphicsUnit.Pixel))
                     using (var bodyFont = new Font("Arial", size, FontStyle.Regular, GraphicsUnit.Pixel))
                     {
-                        var titleSize = g.MeasureString(title.Trim(), titleFont, 720, format);
-                        var titleHeight = (float)Math.Ceiling(titleSize.Height) + 12;
+                        var titleHeight = (float)Math.Ceiling(g.MeasureString(title.Trim(), titleFont, 720, format).Height) + 12;
                         var bodyHeight = (float)Math.Ceiling(g.MeasureString(body, bodyFont, 720, format).Height) + 12;
                         if (titleHeight > 330 || titleHeight + bodyHeight + 100 > 1120)
                         {

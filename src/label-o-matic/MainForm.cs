@@ -95,7 +95,6 @@ namespace LabelOMatic {
                 AccessibleName = "Website etiketten-werkstatt.example"
             };
             website.Links.Add(0, website.Text.Length, new Uri("https://etiketten-werkstatt.example"));
-            website.TabStop = false;
             website.LinkClicked += (s, e) => {
                 try {
                     Process.Start(new ProcessStartInfo(((Uri)e.Link.LinkData).AbsoluteUri) { UseShellExecute = true });
