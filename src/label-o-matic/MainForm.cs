@@ -1,5 +1,5 @@
 // MainForm.cs
-// Complete label-o-matic window: print area, printer controls and templates.
+// The label-o-matic window: print area, printer controls and templates.
 
 using System;
 using System.Collections.Generic;
